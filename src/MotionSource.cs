@@ -1,4 +1,6 @@
 using System;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Globalization;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -170,8 +172,8 @@ namespace MotionSource
                     Model.Service.SetSensorSettings(Model.OrientSource, Model.RefreshRate);
                     Model.Service.SetNeutralOrientation(Model.NeutralOrientation, Model.ScreenPointingDown);
                     Model.Service.SetMacAddress(Model.GetMacAddressBytes());
-                    // The four address bytes are read back as a native uint, the same layout that
-                    // InterfaceDetails.IpAddress uses.
+                    // The four address bytes are read back as a native uint, which keeps them in
+                    // network byte order, unlike InterfaceDetails.IpAddress.
                     Model.Service.Start(BitConverter.ToUInt32(listenIpAddressBytes, 0), Model.ListenPort);
                 } catch (SocketException e2) {
                     // IPAddress(long) takes the address in network byte order, so this rebuilds
@@ -202,6 +204,78 @@ namespace MotionSource
         {
             Model.ScreenPointingDown = !Model.ScreenPointingDown;
         }
+	}
+
+	// What MainPage shows and edits; its settings outlast the app in CrossSettings.
+	public class MainPageModel : INotifyPropertyChanged
+	{
+		public event PropertyChangedEventHandler PropertyChanged;
+
+		public MainPageModel()
+		{
+			Service?.FillSensorList(OrientSources);
+		}
+
+		public IUdpService Service => DependencyService.Get<IUdpService>();
+		public ObservableCollection<InterfaceDetails> Interfaces { get; } = new ObservableCollection<InterfaceDetails>();
+		public ObservableCollection<OrientationSource> OrientSources { get; } = new ObservableCollection<OrientationSource>();
+		public Array RefreshRates { get; } = Enum.GetValues(typeof(SensorRefreshRate));
+
+		public string ListenIpAddress { get => Get("0.0.0.0"); set => Set(value); }
+		public int ListenPort { get => Get(26760); set => Set(value); }
+		public string PadMacAddress { get => Get(""); set => Set(value); }
+		public OrientationSource OrientSource { get => Get(OrientationSource.Best); set => Set(value); }
+		public SensorRefreshRate RefreshRate { get => Get(SensorRefreshRate.Game); set => Set(value); }
+		public ScreenRotation NeutralOrientation { get => Get(ScreenRotation.Rotation0); set => Set(value); }
+		public bool ScreenPointingDown { get => Get(false); set => Set(value); }
+
+		// Each setting is kept as text under its property's name; enums by member name.
+		T Get<T>(T defaultValue, [CallerMemberName] string key = null)
+		{
+			string text = CrossSettings.Current.GetValueOrDefault(key, defaultValue.ToString());
+			return (T) (typeof(T).IsEnum ? Enum.Parse(typeof(T), text) : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture));
+		}
+
+		void Set<T>(T value, [CallerMemberName] string key = null)
+		{
+			CrossSettings.Current.AddOrUpdateValue(key, Convert.ToString(value, CultureInfo.InvariantCulture));
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(key));
+		}
+
+		// Null unless PadMacAddress holds six bytes.
+		public byte[] GetMacAddressBytes()
+		{
+			try {
+				byte[] macBytes = PhysicalAddress.Parse(PadMacAddress.Replace(':', '-')).GetAddressBytes();
+				return macBytes.Length == 6 ? macBytes : null;
+			} catch (FormatException) {
+				return null;
+			}
+		}
+
+		public void SetMacAddressBytes(byte[] macBytes)
+		{
+			PadMacAddress = macBytes == null ? "" : BitConverter.ToString(macBytes).Replace('-', ':');
+		}
+
+		public void RefreshInterfaces()
+		{
+			Interfaces.Clear();
+			foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces()) {
+				byte[] macBytes = nic.GetPhysicalAddress().GetAddressBytes();
+				foreach (UnicastIPAddressInformation address in nic.GetIPProperties().UnicastAddresses) {
+					if (address.Address.AddressFamily == AddressFamily.InterNetwork) {
+						Interfaces.Add(new InterfaceDetails {
+							Name = nic.Name,
+							// Loopback's all-zero address counts as none.
+							MacAddress = Array.Exists(macBytes, b => b != 0) ? macBytes : null,
+							// The first octet in the highest byte, as IpAddressStr reads it.
+							IpAddress = (uint) IPAddress.NetworkToHostOrder(BitConverter.ToInt32(address.Address.GetAddressBytes(), 0)),
+						});
+					}
+				}
+			}
+		}
 	}
 
     public class InterfaceDetails
