@@ -132,14 +132,14 @@ namespace MotionSource.Tests
 		{
 			PhoneSensors.Acceleration = new Vector3(0.1f, 0.2f, 0.9f);
 			PhoneSensors.Rotation = new Vector3(10, 20, 30);
-			Click("Ori90Button");
+			Click("Ori270Button");
 			Click("UpsideDownButton");
 			using UdpClient client = StartServer();
 			client.Send(Request(0x100002, new byte[8]));
 			byte[] first = Receive(client), second = Receive(client);
 			Assert.Equal(BitConverter.ToUInt32(first, 32) + 1, BitConverter.ToUInt32(second, 32));
-			// Turned 90 degrees and over, the phone's (x, y, z) is the pad's (y, -z, -x).
-			Assert.Equal(new[] { 0.2f, -0.9f, -0.1f, 20, -30, -10 }, Enumerable.Range(0, 6).Select(i => MathF.Round(BitConverter.ToSingle(second, 76 + 4 * i), 4)));
+			// Turned 270 degrees and over, the phone's (x, y, z) is the pad's (-y, -z, x).
+			Assert.Equal(new[] { -0.2f, -0.9f, 0.1f, -20, -30, 10 }, Enumerable.Range(0, 6).Select(i => MathF.Round(BitConverter.ToSingle(second, 76 + 4 * i), 4)));
 		}
 
 		[Fact]
