@@ -161,7 +161,7 @@ namespace MotionSource
                     return;
                 }
 
-                if (Model.ListenPort < 1 || Model.ListenPort > 65535) {
+                if (Model.ListenPort < 1 || Model.ListenPort > IPEndPoint.MaxPort) {
                     DisplayAlert("Invalid server parameters", Model.ListenPort.ToString() + " is not a valid port", "OK");
                     return;
                 }
@@ -178,7 +178,7 @@ namespace MotionSource
                 } catch (SocketException e2) {
                     // IPAddress(long) takes the address in network byte order, so this rebuilds
                     // the same dotted text that was parsed above.
-                    string header = "Couldn't start server on " + new IPAddress((long) BitConverter.ToUInt32(listenIpAddressBytes, 0)).ToString() + ":" + Model.ListenPort.ToString();
+                    string header = "Couldn't start server on " + new IPAddress(BitConverter.ToUInt32(listenIpAddressBytes, 0)).ToString() + ":" + Model.ListenPort.ToString();
                     string message = "Error: " + e2.SocketErrorCode.ToString();
                     DisplayAlert(header, message, "OK");
                 }
