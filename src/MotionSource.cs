@@ -69,12 +69,12 @@ namespace MotionSource
                 return; // has been deselected
             }
 
-            var settings = (InterfaceDetails) e.SelectedItem;
+            var details = (InterfaceDetails) e.SelectedItem;
 
-            Model.ListenIpAddress = settings.IpAddressStr;
+            Model.ListenIpAddress = details.IpAddressStr;
             // An interface with no hardware address leaves the current pad MAC unchanged.
-            if (settings.MacAddress != null) {
-                Model.PadMacAddress = settings.MacAddressStr;
+            if (details.MacAddress != null) {
+                Model.PadMacAddress = details.MacAddressStr;
             }            
         }
 
